@@ -84,6 +84,16 @@ public class UploadTests : IDisposable
         Assert.Equal("", (string)(await Send("UploadBpkChildFile", Param(), _file[(int)offset..]))["message"]);
         Assert.Equal(_file.Length, Offset(await Post("GetFileInfo", Param())));
         Assert.Equal(_file, File.ReadAllBytes(Path.Combine(_root, "Bpk", "b1", _md5)));
+
+        using var dropped = new MultipartFormDataContent("drop");
+        dropped.Add(new StringContent(JsonSerializer.Serialize(Param(bpkId: "b2", userId: "u2"))), "param");
+        dropped.Add(new ByteArrayContent(_file), "resource", "a.bin");
+        var body = await dropped.ReadAsByteArrayAsync();
+        using var cut = new ByteArrayContent(body[..(body.Length - 40_000)]);
+        cut.Headers.ContentType = dropped.Headers.ContentType;
+        await _client.PostAsync("api/Upload/UploadBpkChildFile", cut);
+        using var scope = _factory.Services.CreateScope();
+        Assert.Equal(Offset(await Post("GetFileInfo", Param(bpkId: "b2", userId: "u2"))), scope.ServiceProvider.GetRequiredService<ResourceCenterDbContext>().UploadFileInfo.Single().UploadLength);
     }
 
     [Fact]

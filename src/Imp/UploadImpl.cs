@@ -215,7 +215,7 @@ namespace Server.Module.ReceiveService.Imp
                     BpkId = paramEntity.BpkId
                 };
 
-                if (result.FileOffset == 0) _isNewFile = true;
+                _isNewFile = result.FileOffset == 0;
             }
             catch
             {
@@ -322,7 +322,12 @@ namespace Server.Module.ReceiveService.Imp
                     }
                 }
 
-                if (!_provider.UploadDbService.UpdateResourceRange(resources)) ReceiveServiceLog.Instance.Error("DoBpkResource:: UpdateResource更新备课包数据失败.");
+                if (!_provider.UploadDbService.UpdateResourceRange(resources))
+                {
+                    errMsg = "DoBpkResource:: UpdateResource更新备课包数据失败.";
+                    ReceiveServiceLog.Instance.Error(errMsg);
+                    return false;
+                }
 
                 return true;
             }
@@ -472,12 +477,16 @@ namespace Server.Module.ReceiveService.Imp
             }
             catch
             {
+                _isException = true;
                 throw;
             }
             finally
             {
-                _fileStream?.Close();
-                _fileStream?.Dispose();
+                if (!_isException)
+                {
+                    _fileStream?.Close();
+                    _fileStream?.Dispose();
+                }
             }
         }
 
