@@ -181,7 +181,7 @@ namespace Server.Module.ReceiveService.Imp
                     return false;
                 }
 
-                if (!CureDbBkb(out errMsg)) return false;
+                if (!CureDbBpk(out errMsg)) return false;
                 DeleteFiles(paramEntity.FileMd5);
                 operationResult = true;
                 return true;
@@ -286,7 +286,7 @@ namespace Server.Module.ReceiveService.Imp
             }
         }
 
-        private bool CureDbBkb(out string errMsg)
+        private bool CureDbBpk(out string errMsg)
         {
             if (DoBpkResource(_uploadInfo, out errMsg))
             {
@@ -349,7 +349,7 @@ namespace Server.Module.ReceiveService.Imp
             if (_isException && _fileStream != null && _fileStream.CanWrite && _uploadInfo != null)
             {
                 _uploadInfo.UploadLength = _fileStream.Length;
-                if (_isBpk && !CureDbBkb(out var errMsg)) ReceiveServiceLog.Instance.Error("文件上传异常,在对异常的数据进行封口操作时失败, 错误信息：" + errMsg);
+                if (_isBpk && !CureDbBpk(out var errMsg)) ReceiveServiceLog.Instance.Error("文件上传异常,在对异常的数据进行封口操作时失败, 错误信息：" + errMsg);
             }
 
             _fileStream?.Close();
@@ -723,7 +723,7 @@ namespace Server.Module.ReceiveService.Imp
                     return false;
                 }
 
-                if (!DoAvatarlFileCopy(out errMsg)) return false;
+                if (!DoAvatarFileCopy(out errMsg)) return false;
                 DeleteFiles(paramEntity.FileMd5);
                 operationResult = true;
                 return true;
@@ -766,7 +766,7 @@ namespace Server.Module.ReceiveService.Imp
                     return errMsg;
                 }
 
-                if (!DoAvatarlFileCopy(out errMsg)) return errMsg;
+                if (!DoAvatarFileCopy(out errMsg)) return errMsg;
                 DeleteFiles(paramEntity.FileMd5);
                 operationResult = true;
                 return string.Empty;
@@ -825,7 +825,7 @@ namespace Server.Module.ReceiveService.Imp
             }
         }
 
-        private bool DoAvatarlFileCopy(out string errMsg)
+        private bool DoAvatarFileCopy(out string errMsg)
         {
             errMsg = null;
             try
