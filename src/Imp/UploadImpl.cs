@@ -641,7 +641,7 @@ namespace Server.Module.ReceiveService.Imp
             }
         }
 
-        public async Task<IActionResult> UploadFileEx(ControllerBase controllerBase, IOptionsMonitor<ServerSetting> optionsSnapshot)
+        public async Task<IActionResult> UploadFileEx(ControllerBase controllerBase, IOptionsMonitor<ServerSetting> optionsMonitor)
         {
             try
             {
@@ -676,8 +676,8 @@ namespace Server.Module.ReceiveService.Imp
 
                 }
 
-                if (optionsSnapshot == null) return Result.BadRequest("配置服务错误");
-                var serverSetting = optionsSnapshot.CurrentValue;
+                if (optionsMonitor == null) return Result.BadRequest("配置服务错误");
+                var serverSetting = optionsMonitor.CurrentValue;
                 if (serverSetting == null) return Result.BadRequest("配置获取错误");
                 return Result.Ok(new
                 {

@@ -19,7 +19,7 @@ public interface IUploadFile
     /// instead of a copy fixed at startup.
     /// </summary>
     Task<IActionResult> UploadFileEx(ControllerBase controllerBase,
-        IOptionsMonitor<ServerSetting> optionsSnapshot);
+        IOptionsMonitor<ServerSetting> optionsMonitor);
 
     /// <summary>
     /// 获取用户头像
