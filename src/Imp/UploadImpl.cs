@@ -523,7 +523,7 @@ namespace Server.Module.ReceiveService.Imp
             var directory = _provider.GetMd5Dir(fileMd5);
             if (!Directory.Exists(directory)) return;
             foreach (var filePath in Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories))
-                if (System.IO.File.Exists(filePath))
+                if (File.Exists(filePath))
                     try
                     {
                         File.Delete(filePath);
@@ -681,7 +681,7 @@ namespace Server.Module.ReceiveService.Imp
                 if (serverSetting == null) return Result.BadRequest("配置获取错误");
                 return Result.Ok(new
                 {
-                    Uri = $"http://{serverSetting.Http.Ip}:{serverSetting.Http.Port}/{this._uploadInfo.FileMD5}{this._extension}"
+                    Uri = $"http://{serverSetting.Http.Ip}:{serverSetting.Http.Port}/{_uploadInfo.FileMD5}{_extension}"
                 });
             }
             catch (Exception ex)
@@ -788,9 +788,6 @@ namespace Server.Module.ReceiveService.Imp
 
             try
             {
-                errMsg = string.Empty;
-                paramEntity = null;
-
                 if (!ValidateParam(param, out paramEntity, out errMsg)) return false;
                 _isNewFile = true;
                 _uploadInfo = new UploadFileInfo
@@ -868,8 +865,6 @@ namespace Server.Module.ReceiveService.Imp
 
         private bool ValidateAvatarFile(string param, out UploadEntity paramEntity, out string errMsg)
         {
-            errMsg = string.Empty;
-            paramEntity = null;
             if (!ValidateParam(param, out paramEntity, out errMsg)) return false;
             if (paramEntity.RelativePath.IsNullOrEmpty())
             {
